@@ -293,10 +293,9 @@ namespace VirtualMidiCable
 				ConnectionList.Remove(cn);
 				return true;
 			}
-			// SingleOrDefault throws if two devices share the same Name, so duplicate device names
-			// make Refresh fail.
-			InDevice indev = InDevList.SingleOrDefault(x => x.Name == cn.In.Name);
-			OutDevice outdev = OutDevList.SingleOrDefault(x => x.Name == cn.Out.Name);
+			// Where two devices share a Name, the first one is taken.
+			InDevice indev = InDevList.FirstOrDefault(x => x.Name == cn.In.Name);
+			OutDevice outdev = OutDevList.FirstOrDefault(x => x.Name == cn.Out.Name);
 			if (indev == null || outdev == null)
 			{
 				ConnectionList.Remove(cn);

@@ -92,6 +92,17 @@ namespace AudioIO
         unsafe public RENVAVAN.Event* ev;
 		
 // Method members
+		/// <summary>
+		/// Creates the named event, or opens it where it exists; it is manual-reset, so it stays set
+		/// until Reset.
+		/// </summary>
+		unsafe public void Create(string name)
+		{
+			{
+			ev= (RENVAVAN.Event*)NativeMethods.@new((uint)sizeof(RENVAVAN.Event));
+			*(int*)ev= NativeMethods.CreateEvent(null, true, false, name);
+			}
+		}
 		unsafe private void Destroy()
 		{
 			{
@@ -178,11 +189,33 @@ namespace AudioIO
         public int BufferLength;
 		
 // Method members
+		unsafe private void Destroy()
+		{
+			{
+			NativeMethods.AudioOut_Close(handle);
+			NativeMethods.delete((void*)handle);
+			}
+		}
 		unsafe public void Open(int nDev)
 		{
 			{
             NativeMethods.AudioOut_Open(handle, nDev);
             }
+		}
+		/// <summary>
+		/// Opens the device for PCM of the given layout and rate, in buffers of BufferLength
+		/// samples.
+		/// </summary>
+		unsafe public void CreateSourceVoice(WaveFormat type, int SamplesPerSec, int BufferLength)
+		{
+			{
+			tWAVEFORMATEX wfx= new tWAVEFORMATEX();
+			wfx.wFormatTag= 1;
+			wfx.nSamplesPerSec= (uint)SamplesPerSec;
+			SetWaveFormat(&wfx, type);
+			this.BufferLength= BufferLength;
+			NativeMethods.AudioOut_CreateSourceVoice(handle, &wfx, BufferLength);
+			}
 		}
 		unsafe public void Close()
 		{
@@ -273,6 +306,13 @@ namespace AudioIO
 			wfx->nAvgBytesPerSec= wfx->nBlockAlign * wfx->nSamplesPerSec;
 			}
 		}
+		protected virtual void Dispose(bool disposing)
+		{
+			if (disposing)
+			{
+			Destroy();
+			}
+		}
 		public void Dispose()
 		{
 			Dispose(true);
@@ -307,11 +347,36 @@ namespace AudioIO
         public int BlockAlign;
 		
 // Method members
+		unsafe private void Destroy()
+		{
+			{
+			NativeMethods.AudioIn_Close(handle);
+			NativeMethods.delete((void*)handle);
+			}
+		}
 		unsafe public void Open(int nDev)
 		{
 			{
             NativeMethods.AudioIn_Open(handle, nDev);
             }
+		}
+		/// <summary>
+		/// Opens the device for PCM and queues blocks of lengthOfSamples samples to capture into.
+		/// </summary>
+		unsafe public void CreateCaptureBuffer(int Channels, int nBlockAlign, int SamplesPerSec, int lengthOfSamples)
+		{
+			{
+			tWAVEFORMATEX wfx= new tWAVEFORMATEX();
+			wfx.wFormatTag= 1;
+			wfx.nChannels= (ushort)Channels;
+			wfx.nSamplesPerSec= (uint)SamplesPerSec;
+			wfx.nBlockAlign= (ushort)nBlockAlign;
+			wfx.wBitsPerSample= (ushort)(8 * nBlockAlign / Channels);
+			wfx.nAvgBytesPerSec= wfx.nBlockAlign * wfx.nSamplesPerSec;
+			BlockAlign= nBlockAlign;
+			buffSize= nBlockAlign * lengthOfSamples;
+			NativeMethods.AudioIn_CreateCaptureBuffer(handle, &wfx, lengthOfSamples);
+			}
 		}
 		unsafe public void Close()
 		{
@@ -379,6 +444,13 @@ namespace AudioIO
 			BlockAlign= 3;
 			}
 			wfx->nAvgBytesPerSec= wfx->nBlockAlign * wfx->nSamplesPerSec;
+			}
+		}
+		protected virtual void Dispose(bool disposing)
+		{
+			if (disposing)
+			{
+			Destroy();
 			}
 		}
 		public void Dispose()

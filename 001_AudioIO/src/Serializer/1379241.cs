@@ -32,6 +32,37 @@ namespace Serializer
             }
 		}
 		/// <summary>
+		/// Copies len bytes in at position, doubling the block first when they don't fit.
+		/// </summary>
+		unsafe public void write(void* src, int len)
+		{
+			{
+			if (size < position + len)
+			{
+			while (size < position + len) size= size * 2;
+			data= (sbyte*)NativeMethods.realloc(data, (uint)size);
+			bound= size;
+			}
+			Buffer.MemoryCopy(src, data + position, size - position, len);
+			position= position + len;
+			if (length < position) length= position;
+			}
+		}
+		/// <summary>
+		/// Copies out what is left from position, len bytes at the most, and returns how many.
+		/// </summary>
+		unsafe public int read(void* dst, int len)
+		{
+			{
+			int n;
+			n= length - position;
+			if (len < n) n= len;
+			Buffer.MemoryCopy(data + position, dst, len, n);
+			position= position + n;
+			return n;
+			}
+		}
+		/// <summary>
 		/// Rewinds and empties the buffer but keeps the allocated block for reuse.
 		/// </summary>
 		public void reset()
@@ -79,11 +110,36 @@ namespace Serializer
 			}
             }
 		}
+		/// <summary>
+		/// Opens the file to write, or to read, when the whole file goes into the buffer and reading
+		/// starts at its beginning. True when the file opened.
+		/// </summary>
+		unsafe public bool open(string filename, bool write)
+		{
+			{
+			byte* chunk= stackalloc byte[1024];
+			int n;
+			isWrite= write;
+			buffer.reset();
+			file= NativeMethods.fopen(filename, write ? "wb" : "rb");
+			if (null == file) return false;
+			if (!write)
+			{
+			while (0 < (n= (int)NativeMethods.fread(chunk, (UIntPtr)1, (UIntPtr)1024, file))) buffer.write(chunk, n);
+			buffer.position= 0;
+			}
+			return true;
+			}
+		}
+		/// <summary>
+		/// An archive opened to write puts its buffer into the file before closing it.
+		/// </summary>
 		unsafe public void close()
 		{
 			{
 			if (null != file)
 			{
+			if (isWrite) NativeMethods.fwrite(buffer.data, (UIntPtr)1, (UIntPtr)buffer.length, file);
 			NativeMethods.fclose(file);
 			file= null;
 			}
