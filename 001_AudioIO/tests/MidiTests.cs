@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using MidiIO;
+using VirtualMidiCable;
 using Xunit;
 
 namespace AudioIO.Tests
@@ -43,6 +44,36 @@ namespace AudioIO.Tests
 			}
 			Assert.Equal(2, records.Count);
 			Assert.All(records, record => Assert.Equal(new byte[] { 240, 126, 127, 9, 1, 247 }, record));
+		}
+
+		[Fact]
+		public void DisposingAnOpenInputClosesItsDevice()
+		{
+			using (MidiIn midiIn= new MidiIn())
+			{
+				Assert.True(midiIn.Open(0));
+				midiIn.Start();
+			}
+			using (MidiIn midiIn= new MidiIn())
+			{
+				Assert.True(midiIn.Open(0));
+			}
+		}
+
+		[Fact]
+		public void RefreshKeepsAConnectionWhenTwoInputsShareItsName()
+		{
+			MidiCable cable= new MidiCable();
+			cable.EnumDevs();
+			MidiCable.Connection connection= cable.NewConnection();
+			connection.In= cable.InDevList[1];
+			connection.Out= cable.OutDevList[1];
+			cable.EnumDevs();
+			cable.InDevList[0].Name= cable.InDevList[1].Name;
+			cable.Refresh();
+			Assert.Single(cable.ConnectionList);
+			Assert.Same(cable.InDevList[0], connection.In);
+			Assert.Same(cable.OutDevList[1], connection.Out);
 		}
 
 		[Fact]

@@ -256,6 +256,12 @@ namespace MidiIO
 		unsafe private void Destroy()
 		{
 			{
+			// A device still open is stopped and closed first, so that no callback comes after this.
+			if (Active)
+			{
+			Stop();
+			Close();
+			}
 			// The first int of the pack holds a GCHandle that pins the delegates for native
 			// callbacks; it is freed and cleared before the pack itself is deleted.
 			PDelPack* dp;

@@ -29,6 +29,7 @@ namespace Serializer
 			{
             // The block came from malloc, so it is released with free.
             NativeMethods.free(data);
+            data= null;
             }
 		}
 		/// <summary>
@@ -108,6 +109,8 @@ namespace Serializer
 			NativeMethods.fclose(file);
 			file= null;
 			}
+			// The buffer's native block goes too; a second Destroy finds it cleared.
+			buffer.Dispose();
             }
 		}
 		/// <summary>
