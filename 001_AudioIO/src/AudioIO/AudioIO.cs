@@ -163,7 +163,7 @@ namespace AudioIO
     }; // class NamedEvent
 	
     // class AudioOut
-    public partial class AudioOut : System.IDisposable
+    public class AudioOut : System.IDisposable
     {	
         public unsafe AudioOut()
         {
@@ -321,7 +321,7 @@ namespace AudioIO
     }; // class AudioOut
 	
     // class AudioIn
-    public partial class AudioIn : System.IDisposable
+    public class AudioIn : System.IDisposable
     {	
         public unsafe AudioIn()
         {

@@ -7,7 +7,7 @@ namespace MidiIO
     public delegate void LongMsgDel(byte[] record, uint timestamp, int ndev);
 	
     // class MidiOut
-    public partial class MidiOut : System.IDisposable
+    public class MidiOut : System.IDisposable
     {	
         public unsafe MidiOut()
         {

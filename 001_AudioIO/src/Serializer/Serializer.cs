@@ -2,7 +2,7 @@ using System;
 
 namespace Serializer
 {
-    public partial class CMemory : System.IDisposable
+    public class CMemory : System.IDisposable
     {	
         /// <summary>
         /// Starts with a 1024-byte native block from malloc; size and bound both record that
