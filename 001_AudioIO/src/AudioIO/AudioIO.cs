@@ -114,7 +114,7 @@ namespace AudioIO
 			// then the record is freed.
 			NativeMethods.CloseHandle(*(int*)ep);
 			*(int*)ep= 0;
-			NativeMethods.delete((void*)ep);
+			NativeMethods.delete(ep);
 			}
             }
 		}
@@ -179,7 +179,7 @@ namespace AudioIO
             }
             finally
             {
-                if (!constructed) NativeMethods.delete((void*)mem);
+                if (!constructed) NativeMethods.delete(mem);
             }
             handle= h;
         }
@@ -193,7 +193,7 @@ namespace AudioIO
 		{
 			{
 			NativeMethods.AudioOut_Close(handle);
-			NativeMethods.delete((void*)handle);
+			NativeMethods.delete(handle);
 			}
 		}
 		unsafe public void Open(int nDev)
@@ -337,7 +337,7 @@ namespace AudioIO
             }
             finally
             {
-                if (!constructed) NativeMethods.delete((void*)mem);
+                if (!constructed) NativeMethods.delete(mem);
             }
             handle= h;
         }
@@ -351,7 +351,7 @@ namespace AudioIO
 		{
 			{
 			NativeMethods.AudioIn_Close(handle);
-			NativeMethods.delete((void*)handle);
+			NativeMethods.delete(handle);
 			}
 		}
 		unsafe public void Open(int nDev)

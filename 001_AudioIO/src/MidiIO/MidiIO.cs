@@ -35,8 +35,8 @@ namespace MidiIO
 			NativeMethods.midiOutReset(*handle);
 			NativeMethods.midiOutClose(*handle);
 			Active= false;
-			NativeMethods.delete((void*)pmidihdr);
-			NativeMethods.delete((void*)handle);
+			NativeMethods.delete(pmidihdr);
+			NativeMethods.delete(handle);
 			}
 		}
 		unsafe public void Reset()
@@ -274,10 +274,10 @@ namespace MidiIO
 			gh= GCHandle.FromIntPtr(ptr);
 			gh.Free();
 			*(int*)dp= 0;
-			NativeMethods.delete((void*)dp);
+			NativeMethods.delete(dp);
 			}
-			NativeMethods.delete((void*)pmidihdr);
-			NativeMethods.delete((void*)handle);
+			NativeMethods.delete(pmidihdr);
+			NativeMethods.delete(handle);
 			}
 		}
 		unsafe public void Start()
