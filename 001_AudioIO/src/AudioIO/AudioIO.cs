@@ -106,15 +106,13 @@ namespace AudioIO
 		unsafe private void Destroy()
 		{
 			{
-			RENVAVAN.Event* ep;
-			ep= ev;
-			if (null != ep)
+			if (null != ev)
 			{
 			// The first int of the event record holds its handle; after closing, it is zeroed and
 			// then the record is freed.
-			NativeMethods.CloseHandle(*(int*)ep);
-			*(int*)ep= 0;
-			NativeMethods.delete(ep);
+			NativeMethods.CloseHandle(*(int*)ev);
+			*(int*)ev= 0;
+			NativeMethods.delete(ev);
 			}
             }
 		}
@@ -142,10 +140,8 @@ namespace AudioIO
 		unsafe public void Close()
 		{
 			{
-			RENVAVAN.Event* ep;
-			ep= ev;
-			NativeMethods.CloseHandle(*(int*)ep);
-			*(int*)ep= 0;
+			NativeMethods.CloseHandle(*(int*)ev);
+			*(int*)ev= 0;
             }
 		}
 		protected virtual void Dispose(bool disposing)
@@ -170,18 +166,16 @@ namespace AudioIO
             // Native storage is taken first and then constructed in place; if construction throws,
             // the finally block frees the raw memory so it is not leaked.
             global::AudioOut* mem= (global::AudioOut*)NativeMethods.@new(16u);
-            global::AudioOut* h;
             bool constructed= false;
             try
             {
-                h= (null != mem) ? NativeMethods.AudioOut_Construct(mem) : null;
+                handle= (null != mem) ? NativeMethods.AudioOut_Construct(mem) : null;
                 constructed= true;
             }
             finally
             {
                 if (!constructed) NativeMethods.delete(mem);
             }
-            handle= h;
         }
 // Data members
         unsafe public global::AudioOut* handle;
@@ -328,18 +322,16 @@ namespace AudioIO
             // Same pattern as AudioOut: allocate, construct in place, and free the memory if
             // construction throws.
             global::AudioIn* mem= (global::AudioIn*)NativeMethods.@new(8u);
-            global::AudioIn* h;
             bool constructed= false;
             try
             {
-                h= (null != mem) ? NativeMethods.AudioIn_Construct(mem) : null;
+                handle= (null != mem) ? NativeMethods.AudioIn_Construct(mem) : null;
                 constructed= true;
             }
             finally
             {
                 if (!constructed) NativeMethods.delete(mem);
             }
-            handle= h;
         }
 // Data members
         unsafe public global::AudioIn* handle;

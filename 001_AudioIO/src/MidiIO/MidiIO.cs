@@ -264,17 +264,11 @@ namespace MidiIO
 			}
 			// The first int of the pack holds a GCHandle that pins the delegates for native
 			// callbacks; it is freed and cleared before the pack itself is deleted.
-			PDelPack* dp;
-			dp= dels;
-			if (null != dp)
+			if (null != dels)
 			{
-			GCHandle gh;
-			IntPtr ptr;
-			ptr= new IntPtr(*(int*)dp);
-			gh= GCHandle.FromIntPtr(ptr);
-			gh.Free();
-			*(int*)dp= 0;
-			NativeMethods.delete(dp);
+			GCHandle.FromIntPtr(new IntPtr(*(int*)dels)).Free();
+			*(int*)dels= 0;
+			NativeMethods.delete(dels);
 			}
 			NativeMethods.delete(pmidihdr);
 			NativeMethods.delete(handle);

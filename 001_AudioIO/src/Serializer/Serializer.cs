@@ -158,9 +158,7 @@ namespace Serializer
 		unsafe public int read(void* data, int len)
 		{
 			{
-			int pos;
-			pos= buffer.read(data, len);
-			return pos;
+			return buffer.read(data, len);
             }
 		}
 		protected virtual void Dispose(bool disposing)
