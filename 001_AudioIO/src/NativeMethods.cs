@@ -67,7 +67,7 @@ public struct HMIDIOUT__ { public int unused; }
 public struct HMIDIIN__ { public int unused; }
 
 // Its first int is a GCHandle of the MidiIO.DelPack that MIDI input calls back through.
-public struct PDelPack { public int dels; }
+public struct PDelPack { public int handle; }
 
 // FILE
 public struct _iobuf { public IntPtr _Placeholder; }

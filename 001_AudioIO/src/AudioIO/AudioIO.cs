@@ -100,7 +100,7 @@ namespace AudioIO
 		{
 			{
 			ev= (RENVAVAN.Event*)NativeMethods.@new((uint)sizeof(RENVAVAN.Event));
-			*(int*)ev= NativeMethods.CreateEvent(null, true, false, name);
+			ev->handle= NativeMethods.CreateEvent(null, true, false, name);
 			}
 		}
 		unsafe private void Destroy()
@@ -108,10 +108,9 @@ namespace AudioIO
 			{
 			if (null != ev)
 			{
-			// The first int of the event record holds its handle; after closing, it is zeroed and
-			// then the record is freed.
-			NativeMethods.CloseHandle(*(int*)ev);
-			*(int*)ev= 0;
+			// The event record holds its handle; after closing, it is zeroed and then the record is freed.
+			NativeMethods.CloseHandle(ev->handle);
+			ev->handle= 0;
 			NativeMethods.delete(ev);
 			}
             }
@@ -119,19 +118,19 @@ namespace AudioIO
 		unsafe public void Set()
 		{
 			{
-            NativeMethods.SetEvent(*(int*)ev);
+            NativeMethods.SetEvent(ev->handle);
             }
 		}
 		unsafe public void Reset()
 		{
 			{
-            NativeMethods.ResetEvent(*(int*)ev);
+            NativeMethods.ResetEvent(ev->handle);
             }
 		}
 		unsafe public Value Wait(int timeout)
 		{
 			{
-            return (Value)NativeMethods.WaitForSingleObject(*(int*)ev, (uint)timeout);
+            return (Value)NativeMethods.WaitForSingleObject(ev->handle, (uint)timeout);
             }
 		}
 		/// <summary>
@@ -140,8 +139,8 @@ namespace AudioIO
 		unsafe public void Close()
 		{
 			{
-			NativeMethods.CloseHandle(*(int*)ev);
-			*(int*)ev= 0;
+			NativeMethods.CloseHandle(ev->handle);
+			ev->handle= 0;
             }
 		}
 		protected virtual void Dispose(bool disposing)

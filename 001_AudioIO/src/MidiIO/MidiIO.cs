@@ -178,7 +178,7 @@ namespace MidiIO
             pmidihdr->dwBufferLength= 1024;
             pmidihdr->dwFlags= 0;
             dels= (PDelPack*)NativeMethods.@new((uint)sizeof(PDelPack));
-            *(int*)dels= GCHandle.ToIntPtr(GCHandle.Alloc(new DelPack())).ToInt32();
+            dels->handle= GCHandle.ToIntPtr(GCHandle.Alloc(new DelPack())).ToInt32();
         }
 // Data members
         unsafe protected HMIDIIN__** handle;
@@ -211,7 +211,7 @@ namespace MidiIO
 			uint err;
 			DelPack dp;
 			sbyte* text= stackalloc sbyte[256];
-			dp= (DelPack)GCHandle.FromIntPtr(new IntPtr(*(int*)dels)).Target;
+			dp= (DelPack)GCHandle.FromIntPtr(new IntPtr(dels->handle)).Target;
 			dp.ndev= nDev;
 			dp.ShortMsg= ShortMsg;
 			dp.LongMsg= LongMsg;
@@ -262,12 +262,12 @@ namespace MidiIO
 			Stop();
 			Close();
 			}
-			// The first int of the pack holds a GCHandle that pins the delegates for native
-			// callbacks; it is freed and cleared before the pack itself is deleted.
+			// The pack holds a GCHandle that pins the delegates for native callbacks; it is freed and
+			// cleared before the pack itself is deleted.
 			if (null != dels)
 			{
-			GCHandle.FromIntPtr(new IntPtr(*(int*)dels)).Free();
-			*(int*)dels= 0;
+			GCHandle.FromIntPtr(new IntPtr(dels->handle)).Free();
+			dels->handle= 0;
 			NativeMethods.delete(dels);
 			}
 			NativeMethods.delete(pmidihdr);
