@@ -21,8 +21,8 @@ namespace VirtualMidiCable
 
 			// MEF constructs the window, so it must keep its [Export] and a parameterless
 			// constructor.
-			MainWindow vm = container.GetExportedValue<MainWindow>();
-			vm.Show();
+			MainWindow window = container.GetExportedValue<MainWindow>();
+			window.Show();
 		}	
 	}
 }
